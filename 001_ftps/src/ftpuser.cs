@@ -213,7 +213,7 @@ namespace ftps
 		{
 			if (serverroot==null)
 			{
-				configpath=Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+				configpath=Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 				configpath+="/";
 	
 				if (File.Exists(configpath + "setup.cfg"))

@@ -61,10 +61,10 @@ namespace ftps
 		{
 			string output = ipa.ToString();
 
-			if (File.Exists("hosts.cfg"))
+			if (File.Exists(ftpuser.configpath + "hosts.cfg"))
 			{
 				string buffer;
-				StreamReader file = new StreamReader("hosts.cfg",System.Text.Encoding.ASCII);
+				StreamReader file = new StreamReader(ftpuser.configpath + "hosts.cfg",System.Text.Encoding.ASCII);
 				
 				while ((buffer = file.ReadLine())!=null)
 				{
