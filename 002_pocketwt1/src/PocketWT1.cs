@@ -206,7 +206,7 @@ namespace pocketwt1
 			if(Profiles.SelectedIndex != -1 && storageCards.SelectedIndex != -1) {
 				// CodeBase is the executable's path, so curDir is the folder that holds the local
 				// profile library.
-				string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+				string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 				string pName = (string)Profiles.SelectedItem;
 				string sName = (string)storageCards.SelectedItem;
 
@@ -293,7 +293,7 @@ namespace pocketwt1
 				// The default button is No, so an accidental tap keeps the profile.
 				DialogResult remove_set = MessageBox.Show("This action will perminantly remove this profile from the local database.  Are you sure that you want to do this?"/* Text */, "Remove Profile"/* Title */, MessageBoxButtons.YesNo /* Buttons */, MessageBoxIcon.Question /* Icons */, MessageBoxDefaultButton.Button2 /* Default Button */);					
 				if(remove_set == DialogResult.Yes) {
-					string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+					string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 					string pName = (string)Profiles.SelectedItem;
 					if(File.Exists(curDir + "/" + pName + ".WT1")) {
 						File.Delete(curDir + "/" + pName + ".WT1");
@@ -356,7 +356,7 @@ namespace pocketwt1
 			else importProfile.InitialDirectory = "/";
 
 			if(importProfile.ShowDialog() == DialogResult.OK) {
-				string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+				string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 				// The library copy keeps the source's file name, so its extension case and any
 				// .bak suffix carry over.
 				string destinationFile = curDir+"/"+new FileInfo(importProfile.FileName).Name;

@@ -374,7 +374,7 @@ namespace pocketwt1
 			this.updateList(true);
 			if (this.adapters.Items.Count == 0)
 			{
-				this.onlyWireless.Checked = false;
+				this.onlyWireless.CheckState = System.Windows.Forms.CheckState.Unchecked;
 			}
 		}
 	}
