@@ -27,17 +27,21 @@ namespace ftps
 
 		private static void showsessions()
 		{
-			foreach (ftp_session_info session in info.clientlist)
+			//sessions signal changes from their own threads
+			lock (seen)
 			{
-				if (session == null)
-					continue;
-				Console.WriteLine("session " + session.username + " from " + session.remotehost + " in ~/" + session.path + (session.activefilexfer ? " (transfer open)" : ""));
-				if (!seen.Contains(session.serialno))
+				foreach (ftp_session_info session in info.clientlist)
 				{
-					seen.Add(session.serialno, session);
-					session.auto_process(new ftp_session.FileRecieved(showfile));
-				}//if
-			}//foreach
+					if (session == null)
+						continue;
+					Console.WriteLine("session " + session.username + " from " + session.remotehost + " in ~/" + session.path + (session.activefilexfer ? " (transfer open)" : ""));
+					if (!seen.Contains(session.serialno))
+					{
+						seen.Add(session.serialno, null);
+						session.auto_process(new ftp_session.FileRecieved(showfile));
+					}//if
+				}//foreach
+			}//lock
 		}//showsessions
 
 		private static void showfile(string filename)
