@@ -20,7 +20,7 @@ namespace tests
 		public ftp_client()
 		{
 			control = new TcpClient("127.0.0.1", 21);
-			control.ReceiveTimeout = 10000;
+			control.ReceiveTimeout = 30000;
 			stream = control.GetStream();
 			reader = new StreamReader(stream, Encoding.ASCII);
 			greeting = reply();

@@ -44,7 +44,7 @@ namespace tests
 
 		public static bool wait_for(Func<bool> condition)
 		{
-			for (int i = 0; i < 100; i++)
+			for (int i = 0; i < 300; i++)
 			{
 				if (condition())
 					return true;

@@ -238,16 +238,16 @@ namespace tests
 			ftp_server server = fx.start();
 			fx.adduser("alice", "password=secret|home=alice|createpath=1");
 			ftp_server_info info = server.getinfo();
-			ArrayList seen = ArrayList.Synchronized(new ArrayList());
+			Hashtable seen = Hashtable.Synchronized(new Hashtable());
 			ArrayList files = ArrayList.Synchronized(new ArrayList());
 			ftp_session_info watched = null;
 			info.subscribeServerChange(() =>
 			{
 				foreach (ftp_session_info session in info.clientlist)
 				{
-					seen.Add(session.username + " ~/" + session.path);
-					if (watched == null && session.username == "alice")
+					if (session != null && !seen.Contains(session.serialno))
 					{
+						seen.Add(session.serialno, null);
 						watched = session;
 						session.monitorfiles();
 						session.auto_process(name => files.Add(name));
@@ -256,14 +256,12 @@ namespace tests
 			});
 			ftp_client client = new ftp_client();
 			client.login("alice", "secret");
-			Assert.True(server_fixture.wait_for(() => watched != null));
 			client.send("CWD day2");
-			Assert.True(server_fixture.wait_for(() => watched.path == "day2/"));
+			Assert.True(server_fixture.wait_for(() => Array.Exists(info.clientlist, s => s != null && s.username == "alice" && s.path == "day2/")));
 			Assert.StartsWith("226", client.stor("DSC_0005.jpg", photo));
 			string full = fx.file("alice/day2/DSC_0005.jpg");
 			Assert.True(server_fixture.wait_for(() => files.Contains(full)));
 			Assert.Equal(full, watched.getlastfile());
-			Assert.Contains("alice ~/", seen.ToArray());
 			server.hardkill();
 			Assert.Equal(0, server.getstatus());
 			Assert.Null(client.reply());

@@ -101,7 +101,6 @@ namespace ftps
 			}//catch
 			signalchange();
             statuschangeHandlers = null;
-            filerecv = null;
             owner.removeclient(this);
         }//start_thread
         
