@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ftps;
 using Xunit;
@@ -19,6 +21,8 @@ namespace tests
 
 		public server_fixture()
 		{
+			// the last test's server may still be closing its socket on port 21
+			Assert.True(wait_for(port_free), "port 21 is still taken");
 			root = Path.Combine(Path.GetTempPath(), "ftps_" + Guid.NewGuid().ToString("N")) + "/";
 			Directory.CreateDirectory(root);
 			ftpuser.serverroot = null;
@@ -27,6 +31,21 @@ namespace tests
 			File.WriteAllText(ftpuser.configpath + "hosts.cfg", "");
 			ftpuser.serverroot = null;
 			ftpuser.setserverroot();
+		}
+
+		private static bool port_free()
+		{
+			try
+			{
+				TcpListener probe = new TcpListener(IPAddress.Any, 21);
+				probe.Start();
+				probe.Stop();
+				return true;
+			}
+			catch (SocketException)
+			{
+				return false;
+			}
 		}
 
 		public void adduser(string name, string lines)

@@ -238,19 +238,23 @@ namespace tests
 			ftp_server server = fx.start();
 			fx.adduser("alice", "password=secret|home=alice|createpath=1");
 			ftp_server_info info = server.getinfo();
-			Hashtable seen = Hashtable.Synchronized(new Hashtable());
+			Hashtable seen = new Hashtable();
 			ArrayList files = ArrayList.Synchronized(new ArrayList());
 			ftp_session_info watched = null;
 			info.subscribeServerChange(() =>
 			{
-				foreach (ftp_session_info session in info.clientlist)
+				// the server and the session both signal, each from its own thread
+				lock (seen)
 				{
-					if (session != null && !seen.Contains(session.serialno))
+					foreach (ftp_session_info session in info.clientlist)
 					{
-						seen.Add(session.serialno, null);
-						watched = session;
-						session.monitorfiles();
-						session.auto_process(name => files.Add(name));
+						if (session != null && !seen.Contains(session.serialno))
+						{
+							seen.Add(session.serialno, null);
+							watched = session;
+							session.monitorfiles();
+							session.auto_process(name => files.Add(name));
+						}
 					}
 				}
 			});
