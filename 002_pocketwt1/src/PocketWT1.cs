@@ -204,7 +204,7 @@ namespace pocketwt1
 		private void sendProfile_Click(object sender, System.EventArgs e)
 		{
 			if(Profiles.SelectedIndex != -1 && storageCards.SelectedIndex != -1) {
-				// CodeBase is the executable's path, so curDir is the folder that holds the local
+				// Location is the executable's path, so curDir is the folder that holds the local
 				// profile library.
 				string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 				string pName = (string)Profiles.SelectedItem;
