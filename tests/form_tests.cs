@@ -217,9 +217,11 @@ namespace tests
 			setup.save();
 			PocketWT1 main = form_fixture.open_main();
 			string shown = null;
+			bool address_enabled = true;
 			fx.then(form =>
 			{
 				shown = form_fixture.get<TextBox>(form, "ssid").Text + " " + form_fixture.get<NumericUpDown>(form, "channel").Value + " " + form_fixture.get<ComboBox>(form, "username").SelectedItem;
+				address_enabled = form_fixture.get<TextBox>(form, "IpAddress").Enabled;
 				form_fixture.type(form, "ssid", "newnet");
 				form_fixture.click(form, "saveButton");
 			});
@@ -227,13 +229,21 @@ namespace tests
 			Assert.Equal("homenet 6 cam", shown);
 			Assert.Equal("newnet", new wt1file("home").WvLanEssId);
 			Assert.Equal("pw", new wt1file("home").FtpPassword);
+			Assert.False(address_enabled);
 
+			setup = new wt1file("home");
+			setup.IsDhcpOn = false;
+			setup.IsDnsUse = true;
+			setup.save();
+			bool dns_enabled = false;
 			fx.then(form =>
 			{
+				dns_enabled = form_fixture.get<TextBox>(form, "dns").Enabled;
 				form_fixture.type(form, "ssid", "other");
 				form_fixture.click(form, "cancelButton");
 			});
 			form_fixture.click(main, "editProfile");
+			Assert.True(dns_enabled);
 			Assert.Equal("newnet", new wt1file("home").WvLanEssId);
 
 			File.Delete(form_fixture.folder + "home.WT1");

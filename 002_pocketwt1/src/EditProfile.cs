@@ -532,18 +532,18 @@ namespace pocketwt1
 			modeInfrastructure.Checked = !setup.WvLanMode;
 			channel.Value = setup.WvLanChannel;
 			if (!setup.WvLanIsWepOn)
-				wepEnable.Checked = false;
+				wepEnable.CheckState = System.Windows.Forms.CheckState.Unchecked;
 			else if (setup.WvLanWepKeyCodeAscii.Length != 0)
 				wepKey.Text = setup.WvLanWepKeyCodeAscii;
 			else if (setup.WvLanWepKeyCodeHex.Length != 0)
 				wepKey.Text = setup.WvLanWepKeyCodeHex;
 			IpAddress.Text = setup.LocalIpAddress;
 			SubnetMask.Text = setup.SubnetMask;
-			useDhcp.Checked = setup.IsDhcpOn;
+			useDhcp.CheckState = setup.IsDhcpOn ? System.Windows.Forms.CheckState.Checked : System.Windows.Forms.CheckState.Unchecked;
 			gateway.Text = setup.GatewayIpAddress;
-			UseGateway.Checked = setup.IsGatewayUse;
+			UseGateway.CheckState = setup.IsGatewayUse ? System.Windows.Forms.CheckState.Checked : System.Windows.Forms.CheckState.Unchecked;
 			dns.Text = setup.DnsIpAddress;
-			useDns.Checked = setup.IsDnsUse;
+			useDns.CheckState = setup.IsDnsUse ? System.Windows.Forms.CheckState.Checked : System.Windows.Forms.CheckState.Unchecked;
 			serverAddress.Text = setup.FtpServerName;
 			serverPath.Text = setup.FtpServerPath;
 
