@@ -334,7 +334,7 @@ namespace tests
 			{
 				server.start();
 				using (ftp_client client = new ftp_client())
-					Assert.StartsWith("220", client.login("cam2", "pw2"));
+					Assert.StartsWith("230", client.login("cam2", "pw2"));
 			}
 		}
 	}

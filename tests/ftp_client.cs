@@ -34,9 +34,9 @@ namespace tests
 			return line;
 		}
 
-		public string send(string command)
+		public string send(string command, string end = "\r\n")
 		{
-			byte[] bytes = Encoding.ASCII.GetBytes(command + "\r\n");
+			byte[] bytes = Encoding.ASCII.GetBytes(command + end);
 			stream.Write(bytes, 0, bytes.Length);
 			return reply();
 		}

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using ftps;
 using Xunit;
@@ -36,7 +38,7 @@ namespace tests
 				System.Threading.Thread.Sleep(500);
 				using (ftp_client client = new ftp_client())
 				{
-					Assert.StartsWith("220", client.login("alice", "secret"));
+					Assert.StartsWith("230", client.login("alice", "secret"));
 					Assert.StartsWith("226", client.stor("DSC_0001.jpg", photo));
 					client.send("QUIT");
 				}
@@ -63,9 +65,9 @@ namespace tests
 			using (ftp_client client = new ftp_client())
 				Assert.StartsWith("530", client.login("alice", "wrong"));
 			using (ftp_client client = new ftp_client())
-				Assert.StartsWith("220", client.login("alice", "secret"));
+				Assert.StartsWith("230", client.login("alice", "secret"));
 			using (ftp_client client = new ftp_client())
-				Assert.StartsWith("220", client.login("bob", "pw"));
+				Assert.StartsWith("230", client.login("bob", "pw"));
 			using (ftp_client client = new ftp_client())
 				Assert.StartsWith("530", client.login("nobody", "pw"));
 		}
@@ -104,6 +106,14 @@ namespace tests
 			{
 				client.login("alice", "secret");
 				Assert.StartsWith("226", client.stor_active("DSC_0003.jpg", photo));
+				TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+				closed.Start();
+				int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+				closed.Stop();
+				Assert.StartsWith("200", client.send("PORT 127,0,0,1," + (port / 256) + "," + (port % 256)));
+				Assert.StartsWith("150", client.send("STOR DSC_0009.jpg"));
+				Assert.StartsWith("426", client.reply());
+				Assert.StartsWith("257", client.send("PWD"));
 			}
 			Assert.True(server_fixture.wait_for(() => File.Exists(fx.file("alice/DSC_0003.jpg"))));
 			Assert.Equal(photo, File.ReadAllBytes(fx.file("alice/DSC_0003.jpg")));
@@ -147,6 +157,13 @@ namespace tests
 			Assert.True(server_fixture.wait_for(() => Directory.GetFiles(fx.file("alice")).Length == 2 && File.Exists(fx.file("alice/a.jpg"))));
 			Assert.Equal(photo, File.ReadAllBytes(fx.file("alice/a.jpg")));
 			Assert.Equal("other picture", File.ReadAllText(fx.file("alice/a.1.jpg")));
+			using (ftp_client client = new ftp_client())
+			{
+				client.login("alice", "secret");
+				Assert.StartsWith("226", client.stor("noext", photo));
+				Assert.StartsWith("226", client.stor("noext", photo));
+			}
+			Assert.True(server_fixture.wait_for(() => File.Exists(fx.file("alice/noext.1"))));
 		}
 
 		[Fact]
@@ -167,6 +184,11 @@ namespace tests
 				Assert.Equal("200 Type set to A", client.send("TYPE A"));
 				Assert.Equal("200 Type set to I", client.send("TYPE I"));
 				Assert.StartsWith("501", client.send("TYPE X"));
+				Assert.StartsWith("501", client.send("TYPE"));
+				Assert.StartsWith("501", client.send("PORT"));
+				Assert.StartsWith("501", client.send("PORT 127,0,0,x"));
+				Assert.StartsWith("257", client.send("PWD", "\n"));
+				Assert.StartsWith("500", client.send("", "\n"));
 				Assert.StartsWith("502", client.send("SYST"));
 				Assert.StartsWith("500", client.send("MKD x"));
 				Assert.StartsWith("221", client.send("QUIT"));
@@ -177,7 +199,7 @@ namespace tests
 		public void placeholders_in_home_and_path_are_expanded()
 		{
 			fx.start();
-			File.WriteAllText(ftpuser.configpath + "hosts.cfg", "camera1=127.0.0.1\n");
+			File.WriteAllText(ftpuser.configpath + "hosts.cfg", "# cameras from 127.0.0.1 on\ncamera12=127.0.0.12\ncamera1=127.0.0.1\n");
 			fx.adduser("erin", "password=pw|home=%user%/%host%|prefix=E_|createpath=1");
 			string workdir = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = fx.root;
@@ -196,6 +218,48 @@ namespace tests
 			}
 			string expected = fx.file("erin/camera1/E_/127.0.0.1/" + DateTime.Now.ToString("yyyy-MM-dd") + "/E_0004.jpg");
 			Assert.True(server_fixture.wait_for(() => File.Exists(expected)));
+		}
+
+		[Fact]
+		public void abor_ends_an_upload_before_and_after_the_client_connects()
+		{
+			fx.start();
+			fx.adduser("alice", "password=secret|home=alice|createpath=1");
+			using (ftp_client client = new ftp_client())
+			{
+				client.login("alice", "secret");
+				TcpClient data = client.pasv();
+				Assert.StartsWith("150", client.send("STOR idle.jpg"));
+				Assert.StartsWith("426", client.send("ABOR"));
+				Assert.StartsWith("226", client.reply());
+				data.Close();
+				System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(client.send("PASV"), @",(\d+),(\d+)\)");
+				Assert.StartsWith("150", client.send("STOR waiting.jpg"));
+				Assert.StartsWith("426", client.send("ABOR"));
+				Assert.StartsWith("226", client.reply());
+				Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", int.Parse(m.Groups[1].Value) * 256 + int.Parse(m.Groups[2].Value)));
+			}
+			Assert.True(server_fixture.wait_for(() => File.Exists(fx.file("alice/idle.jpg.frag")) && File.Exists(fx.file("alice/waiting.jpg.frag"))));
+		}
+
+		[Fact]
+		public void store_block_data_reaches_the_file()
+		{
+			string name = fx.file("block.jpg");
+			LocalFileSystem file = new LocalFileSystem(name, true, false);
+			Assert.True(file.store_block(photo, photo.Length));
+			file.store_eof();
+			Assert.Equal(photo, File.ReadAllBytes(name));
+		}
+
+		[Fact]
+		public void kill_stops_a_server_that_listens_on_one_adapter()
+		{
+			ftp_server server = new ftp_server(10, IPAddress.Parse("127.0.0.2"));
+			server.start_parallel();
+			Assert.True(server_fixture.wait_for(() => server.getstatus() == 1));
+			server.kill();
+			Assert.True(server_fixture.wait_for(() => server.getstatus() == 0));
 		}
 
 		[Fact]

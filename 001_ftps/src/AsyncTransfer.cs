@@ -115,6 +115,7 @@ namespace ftps
 						controllerLock.WaitOne();
 						if(!controller.IsCompleted)
 						{
+							network.Close(); //ends a receive that waits on an idle client
 							network.EndReceive(controller);
                             datafile.signinBuffer(ref fastbuffer);
 						}
@@ -210,12 +211,14 @@ namespace ftps
                     runningFlagSync.WaitOne();
                     runningFlag = false;
                     runningFlagSync.ReleaseMutex();
+                    datafile.signinBuffer(ref callbackData.fastbuffer);
                 }//catch
                 catch //any other exceptions are faults
                 {
                     runningFlagSync.WaitOne();
                     runningFlag = false;
                     runningFlagSync.ReleaseMutex();
+                    datafile.signinBuffer(ref callbackData.fastbuffer);
                 }//catch
             }//if
 			else

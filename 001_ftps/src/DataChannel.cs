@@ -239,8 +239,7 @@ namespace ftps
 			//open connection to client
 			if (mode)
 			{
-				client_connection = dataconnection;
-				client_connection.Connect(dc_address);
+				client_connection = dataconnection; //connected in the transfer's try below
 			}
 			else
 			{
@@ -262,6 +261,9 @@ namespace ftps
 						if (check_active() == false)
 						{
 							owner.send_msg("426 File Transfer Manually Aborted");
+							datafile.store_abort();
+							try{dataconnection.Close();}
+							catch (System.Exception) { };
 
 							shutdownflag.WaitOne();
 							shutdown = true;
@@ -294,6 +296,8 @@ namespace ftps
 			
 			try
 			{
+				if (mode)
+					client_connection.Connect(dc_address);
 				AsyncTransfer trans = new AsyncTransfer(client_connection,datafile);
 
 				while (trans.isRunning)
@@ -406,7 +410,16 @@ namespace ftps
 			if (mode)
 			{
 				client_connection = dataconnection;
-				client_connection.Connect(dc_address);
+				try
+				{
+					client_connection.Connect(dc_address);
+				}
+				catch (System.Net.Sockets.SocketException x)
+				{
+					owner.send_msg("425 Could Not Open Data Connection! " + x.Message);
+					kill();
+					return;
+				}
 			}
 			else
 			{

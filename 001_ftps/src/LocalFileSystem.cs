@@ -126,11 +126,14 @@ namespace ftps
 			{
 				if(direction)
 				{
-					file_noext = path.Substring(0,path.LastIndexOf("."));
-					extension = path.Substring(path.LastIndexOf("."));
+					// A name with no "." in its last part has no extension and gets base.N.
+					int dot = path.LastIndexOf(".");
+					if(dot <= path.LastIndexOf("/"))
+						dot = path.Length;
+					file_noext = path.Substring(0,dot);
+					extension = path.Substring(dot);
 				
-					// This picks the first free name of the form base.N.ext, starting at N=1. A
-					// name with no "." makes LastIndexOf return -1, and Substring throws.
+					// This picks the first free name of the form base.N.ext, starting at N=1.
 					idcnt = 1;
 					while(File.Exists(file_noext+"."+idcnt.ToString()+extension))
 						idcnt++;
@@ -181,8 +184,11 @@ namespace ftps
 
 			long len=0;
 			buf_resource.WaitOne();
-			buf.Write(data,0,dlength);
-			len = buf.Length;
+			// The writer thread takes its data from the fast buffer.
+			VectorBuffer block = signoutBuffer();
+			block.Write(data,dlength);
+			len = block.Length;
+			signinBuffer(ref block);
 			buf_resource.ReleaseMutex();
 
 			//look for threshold to restart the writer thread
@@ -249,9 +255,10 @@ namespace ftps
 			bool waiting = false;			
 			
 			fileopenflag.WaitOne();
-			// Returning early makes a second abort, or an abort after store_eof, do nothing. The
-			// file is then not renamed to .frag.
-			if(fileopen==false)
+			// Returning early makes an abort after store_eof do nothing; the file is then not
+			// renamed to .frag. After a write error (errorcode above 0), which clears fileopen too,
+			// the file is still closed and renamed.
+			if(fileopen==false && errorcode<=0)
 			{
 				fileopenflag.ReleaseMutex();
 				return;
@@ -427,8 +434,11 @@ namespace ftps
 				createpath(originalpath);
 				if(File.Exists(origname) && originaloverwrite == false)
 				{
-					string file_noext = origname.Substring(0,origname.LastIndexOf("."));
-					string extension = origname.Substring(origname.LastIndexOf("."));
+					int dot = origname.LastIndexOf(".");
+					if(dot <= origname.LastIndexOf("/"))
+						dot = origname.Length;
+					string file_noext = origname.Substring(0,dot);
+					string extension = origname.Substring(dot);
 				
 					idcnt = 1;
 					while(File.Exists(file_noext+"."+idcnt.ToString()+extension))

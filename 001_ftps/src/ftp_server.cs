@@ -21,7 +21,7 @@ namespace ftps
 		//that requires syncronization on the userlist
 		private Mutex statusflag;
 		private string error;
-		private ManualResetEvent userlist_lock;
+		private AutoResetEvent userlist_lock;
 		private Socket sock;
 		public ArrayList clientlist;
 		//events
@@ -51,7 +51,7 @@ namespace ftps
 			statusflag = new Mutex();
 			fs = new LocalFileSystem();
 			clientlist = new ArrayList();
-			userlist_lock = new ManualResetEvent(true);
+			userlist_lock = new AutoResetEvent(true);
 		}//constructor
 
 		public ftp_server(int clients)
@@ -64,7 +64,7 @@ namespace ftps
 			statusflag = new Mutex();
 			fs = new LocalFileSystem();
 			clientlist = new ArrayList();
-			userlist_lock = new ManualResetEvent(true);
+			userlist_lock = new AutoResetEvent(true);
 		}//constructor
 		public ftp_server(int clients,IPAddress adapter)
 		{
@@ -76,7 +76,7 @@ namespace ftps
 			statusflag = new Mutex();
 			fs = new LocalFileSystem();
 			clientlist = new ArrayList();
-			userlist_lock = new ManualResetEvent(true);
+			userlist_lock = new AutoResetEvent(true);
 		}
 		public static ftp_server spawn() //static constructor - spawns a server
 		{
@@ -104,6 +104,8 @@ namespace ftps
 			}
 			catch(SocketException e)
 			{//any errors - reset and return
+				if (sock != null)
+					sock.Close();
 				error += "Could not establish ftp connection :" + e.Message;
 				return;
 			}//catch
@@ -116,8 +118,10 @@ namespace ftps
 			int queue_loop = 1;
 			while(queue_loop == 1)
 			{
+				ftp_session session = new ftp_session(sock,fs,this); //waits for the next client
 				userlist_lock.WaitOne();
-				clientlist.Add(new ftp_session(sock,fs,this));
+				clientlist.Add(session);
+				userlist_lock.Set();
 				//synced read status
 				//"temporal fuzziness" is OK here b/c server persist until all connections closed
 				statusflag.WaitOne();
@@ -157,13 +161,19 @@ namespace ftps
 			statusflag.WaitOne();//statusflag - 1
 			status = -1;
 			statusflag.ReleaseMutex();//statusflag - 1
+			Socket k = null;
 			try
 			{
-				Socket k = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-				k.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"),portno)); //connect the main acceptor, implicitly closing it
+				k = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
+				//connect the main acceptor, implicitly closing it; on all adapters loopback reaches it
+				k.Connect(new System.Net.IPEndPoint(listenIP.Equals(IPAddress.Any) ? System.Net.IPAddress.Parse("127.0.0.1") : listenIP,portno));
 				k.Close();
 			}//try
-			catch (Exception){}
+			catch (Exception)
+			{
+				if (k != null)
+					k.Close();
+			}
 		}
 
 		public void hardkill() //just kill all the communication modalities
@@ -182,6 +192,7 @@ namespace ftps
 				clientlist.Remove(session);
 			}
 			catch(Exception){}
+			userlist_lock.Set();
 			signalClientChange();
 		}
 		public void killclient(ftp_session session)
@@ -193,23 +204,29 @@ namespace ftps
 				clientlist.Remove(session);
 			}
 			catch(Exception){}
+			userlist_lock.Set();
 		}
 		public void killclient()
 		{
 			//kill all clients
+			userlist_lock.WaitOne();
 			IEnumerator ip = clientlist.GetEnumerator();
 			while(ip.MoveNext())
 			{
-				killclient((ftp_session)ip.Current);
+				ftp_session session = (ftp_session)ip.Current;
+				userlist_lock.Set();
+				killclient(session);
 				//refresh the iterator - element deleted
+				userlist_lock.WaitOne();
 				ip = clientlist.GetEnumerator();
 			}//foreach
+			userlist_lock.Set();
 		}//killclient
 		public ftp_server_info getinfo()
 		{
+			userlist_lock.WaitOne(); //prohibit any client alteration of data
 			ftp_session_info[] master = new ftp_session_info[clientlist.Count];
 			//get info on each client
-			userlist_lock.Reset(); //prohibit any client alteration of data
 			try
 			{
 				IEnumerator ip = clientlist.GetEnumerator();

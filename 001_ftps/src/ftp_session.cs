@@ -185,6 +185,7 @@ namespace ftps
 					if (!user.authenticated) //user flagged for explicit authentication - check accounts and supply password
 					{
 						send_msg("530 Invalid Login");
+						buf = null; //answered
 					}//if
 					if (user.authenticated)
 					{
@@ -194,7 +195,7 @@ namespace ftps
 			}//while
 			//authenticated - check for lockout
 			user.setRenamer(new renamer(((IPEndPoint)client.RemoteEndPoint).Address,user));
-			send_msg("220 User sucessfully logged in.");
+			send_msg("230 User sucessfully logged in.");
 			owner.signalLogin(); //notify owner of login
 			return true;
 		}//login
@@ -243,8 +244,18 @@ namespace ftps
 							data.kill(); //close an open data connection
 						}//if
 					}
-					data = new DataChannel(this,buf.Substring(5),ref port_info,ref error);
-					send_msg("200 Port Command Sucessful");				
+					try
+					{
+						data = new DataChannel(this,buf.Substring(5),ref port_info,ref error);
+						if (data.check_active())
+							send_msg("200 Port Command Sucessful");
+						else
+							send_msg("425 Can't Open Data Connection!");
+					}
+					catch(Exception) //no or malformed h1,h2,h3,h4,p1,p2
+					{
+						send_msg("501 Syntax Error in Arguments");
+					}
 				}
 				else if (buf.ToUpper().StartsWith("STOR"))
 				{
@@ -361,6 +372,11 @@ namespace ftps
 		}//parse_extended
 		private void type(string buffer)
 		{
+			if (buffer.Length < 6)
+			{
+				send_msg("501 Syntax Error in Arguments");
+				return;
+			}//if
 			if ((buffer[5] == 'I') || buffer[5] == 'i')
 			{
 				mode = true;
@@ -529,8 +545,8 @@ namespace ftps
     				length++;
     			}//if
     		}while(monobyte[0] != terminate); //ignore terminate sequence
-    		//convert back and trim
-    		string retval = System.Text.Encoding.ASCII.GetString(buffer,0,buffer.Length).Substring(0,length-2);
+    		//convert back and trim the terminator and a CR before it
+    		string retval = System.Text.Encoding.ASCII.GetString(buffer,0,buffer.Length).Substring(0,length-1).TrimEnd('\r');
     		//log data
     		if (user != null && user.authenticated == true && user.log == true)
     		{

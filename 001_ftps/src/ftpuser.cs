@@ -116,7 +116,8 @@ namespace ftps
 			int buffer;
 			string buffer_str;
 
-			if (File.Exists(configpath + username + ".usr") == false)
+			//the name is a file name in configpath, so one with a path separator is no user
+			if ((username.IndexOf("\\")!=-1) || (File.Exists(configpath + username + ".usr") == false))
 			{
 				authenticated = false;
 				return;
@@ -145,7 +146,7 @@ namespace ftps
 							buffer_str += "" + (char)buffer;
 					}
 
-					buffer_str.Trim();
+					buffer_str = buffer_str.Trim();
 					
 					if (buffer_str.StartsWith("password="))
 					{
@@ -198,7 +199,7 @@ namespace ftps
 
 				cfg.Close();
 			}
-			catch (Exception) { };
+			catch (Exception) { cfg.Close(); };
 
 			if ((home.Length==0)||(home[home.Length-1]!='/'))
 				home=home + "/";

@@ -68,7 +68,8 @@ namespace ftps
 				
 				while ((buffer = file.ReadLine())!=null)
 				{
-					if (buffer.IndexOf(output)!=-1)
+					//a line is name=address, and the address must be the client's whole address
+					if ((buffer.IndexOf("=")!=-1) && (buffer.Substring(buffer.IndexOf("=")+1).Trim()==output))
 					{
 						output = buffer.Substring(0,buffer.IndexOf("="));
 						file.Close();
