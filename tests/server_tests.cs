@@ -86,6 +86,9 @@ namespace tests
 				Assert.StartsWith("226", client.stor("DSC_0001.jpg", photo));
 				client.pasv().Close();
 				Assert.StartsWith("501", client.send("STOR"));
+				Assert.StartsWith("450", client.stor("../day1", photo));
+				Assert.StartsWith("250", client.send("CWD ALC_0001.jpg"));
+				Assert.StartsWith("450", client.stor("DSC_0001.jpg", photo));
 			}
 			Assert.True(server_fixture.wait_for(() => File.Exists(fx.file("alice/day1/ALC_0001.jpg"))));
 			Assert.Equal(photo, File.ReadAllBytes(fx.file("alice/day1/ALC_0001.jpg")));

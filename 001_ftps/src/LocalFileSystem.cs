@@ -89,7 +89,9 @@ namespace ftps
 
 			if(!Directory.Exists(path))
 			{
-				Directory.CreateDirectory(path);
+				//a file in the way, or no right to write: the store that follows reports it
+				try{Directory.CreateDirectory(path);}
+				catch(Exception){}
 			}
 		}		
 		
@@ -157,6 +159,12 @@ namespace ftps
 				return;
 			}
 			catch(IOException)//file aready exists
+			{
+				fileopen = false;
+				errorcode = -2;
+				return;
+			}
+			catch(UnauthorizedAccessException)//a folder of that name, or no right to write
 			{
 				fileopen = false;
 				errorcode = -2;
