@@ -233,12 +233,13 @@ namespace tests
 				client.login("alice", "secret");
 				TcpClient data = client.pasv();
 				Assert.StartsWith("150", client.send("STOR idle.jpg"));
+				System.Threading.Thread.Sleep(300); // the transfer waits on the idle client
 				Assert.StartsWith("426", client.send("ABOR"));
 				Assert.StartsWith("226", client.reply());
 				data.Close();
 				System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(client.send("PASV"), @",(\d+),(\d+)\)");
 				Assert.StartsWith("150", client.send("STOR waiting.jpg"));
-				Assert.StartsWith("426", client.send("ABOR"));
+				Assert.Matches("^42[56] ", client.send("ABOR")); // 425 when ABOR comes before the data thread looks
 				Assert.StartsWith("226", client.reply());
 				Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", int.Parse(m.Groups[1].Value) * 256 + int.Parse(m.Groups[2].Value)));
 			}

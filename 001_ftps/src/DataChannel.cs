@@ -226,6 +226,10 @@ namespace ftps
 			if (check_active() == false)
 			{
 				owner.send_msg("425 Could Not Open Data Connection!");
+				//killed before this thread ran, while shutdown was false
+				datafile.store_abort();
+				try{dataconnection.Close();}
+				catch (System.Exception) { };
 
 				shutdownflag.WaitOne();
 				shutdown = true;
