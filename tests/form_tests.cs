@@ -69,10 +69,15 @@ namespace tests
 			Assert.Equal("old", File.ReadAllText(card + "OLD.WT1.bak"));
 			Assert.Equal("old2", File.ReadAllText(card + "old2.wt1.bak"));
 			Assert.False(File.Exists(card + "OLD.WT1"));
+
+			Directory.Delete(card, true);
+			fx.then(DialogResult.OK);
+			form_fixture.click(main, "sendProfile");
 			fx.done("Existing .wt1 File(s): The selected storage card already has .wt1 file(s) and the WT-1 will only function when a single profile is present.  Would you like to remove the old profile?",
 				"Transfer Aborted!: The profile has not been transfered since there is another profile on the card!",
 				"Existing .wt1 File(s): The selected storage card already has .wt1 file(s) and the WT-1 will only function when a single profile is present.  Would you like to remove the old profile?",
-				"Success: The profile has been placed on your memory card.  Place the card in the camera and load it from the menus.");
+				"Success: The profile has been placed on your memory card.  Place the card in the camera and load it from the menus.",
+				"Error: There was a problem copying the profile to the card1");
 		}
 
 		[Fact]
@@ -121,10 +126,17 @@ namespace tests
 			fx.then(DialogResult.OK);
 			form_fixture.click(main, "menuImport");
 			Assert.Equal(2, profiles.Items.Count);
+
+			source = "/" + form_fixture.card + "/Backup.WT1.bak";
+			File.WriteAllText(source, "WvLanEssId=backup\n");
+			fx.then(pick);
+			form_fixture.click(main, "menuImport");
+			Assert.Equal(new string[] { "Backup", "Field", "Field2" }, form_fixture.items(profiles.Items));
+			Assert.Equal("backup", new wt1file("Backup").WvLanEssId);
 			string clash = "Duplicate Profile Name: The profile you are trying to import has the same name as one already in the library.  Would you like to overwrite the existing entry?";
 			string imported = "Success: The profile has been imported into the local library!";
 			fx.done("Open: DialogForm", "Open: DialogForm", clash, imported, "Open: DialogForm", clash, "Name Profile: SetName", imported,
-				"Open: DialogForm", clash, "Import failed: The import procedure was manually aborted!");
+				"Open: DialogForm", clash, "Import failed: The import procedure was manually aborted!", "Open: DialogForm");
 		}
 	
 		[Fact]
@@ -249,7 +261,9 @@ namespace tests
 			File.Delete(form_fixture.folder + "home.WT1");
 			fx.then(DialogResult.OK);
 			form_fixture.click(main, "editProfile");
-			fx.done("Edit WT-1 Profile: EditProfile", "Edit WT-1 Profile: EditProfile", "Error: Could not load profile!");
+			fx.then(form => form_fixture.click(form, "cancelButton"));
+			new EditProfile(null).ShowDialog();
+			fx.done("Edit WT-1 Profile: EditProfile", "Edit WT-1 Profile: EditProfile", "Error: Could not load profile!", "Edit WT-1 Profile: EditProfile");
 		}
 
 		[Fact]

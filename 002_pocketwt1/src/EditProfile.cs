@@ -83,11 +83,11 @@ namespace pocketwt1
 		/// Basic constructor - allows for the editing or setting of
 		/// the values in a particular wt1file object
 		/// </summary>
-		/// <param name="setupval">this will be initialized from this file if it is not null</param>
+		/// <param name="setupval">this will be initialized from this file if it is not null, else from a new empty profile</param>
 		public EditProfile(wt1file setupval)
 		{
 			InitializeComponent();
-			setup = setupval;
+			setup = (setupval != null) ? setupval : new wt1file();
 		}
 
 		protected override void Dispose( bool disposing )
@@ -556,6 +556,7 @@ namespace pocketwt1
 				{
 					QuickUser eUser = new QuickUser();
 					eUser.ShowDialog();
+					eUser.Dispose();
 					if (eUser.entryname != null)
 						username.Items.Add(eUser.entryname);
 				}
@@ -741,6 +742,7 @@ namespace pocketwt1
 				if (resp == DialogResult.No) return;
 				QuickUser usr = new QuickUser();
 				usr.ShowDialog();
+				usr.Dispose();
 				if (usr.entryname == null) return;
 				setup = autoconfigure.getUser(usr.entryname,setup);
 			}

@@ -213,8 +213,16 @@ namespace pocketwt1
 				string dFiles = "/" + sName + "/";
 				// Both spellings of the extension are searched so that upper- and lower-case files
 				// are both found.
-				string[] backupFiles = Directory.GetFiles(dFiles, "*.WT1");
-				string[] backupFiles2 = Directory.GetFiles(dFiles, "*.wt1");
+				string[] backupFiles, backupFiles2;
+				try {
+					backupFiles = Directory.GetFiles(dFiles, "*.WT1");
+					backupFiles2 = Directory.GetFiles(dFiles, "*.wt1");
+				}
+				catch {
+					// The card may have been taken out since the list was filled.
+					MessageBox.Show("There was a problem copying the profile to the card1", "Error");
+					return;
+				}
 
 				// The user's answer decides what happens: Yes moves aside every existing file,
 				// while No aborts before anything is copied.
@@ -357,9 +365,9 @@ namespace pocketwt1
 
 			if(importProfile.ShowDialog() == DialogResult.OK) {
 				string curDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-				// The library copy keeps the source's file name, so its extension case and any
-				// .bak suffix carry over.
-				string destinationFile = curDir+"/"+new FileInfo(importProfile.FileName).Name;
+				// The library copy is NAME.WT1, the form that Send, Remove and the list use, so the
+				// source's ".wt1" extension and any ".bak" suffix are dropped from its name.
+				string destinationFile = curDir+"/"+System.Text.RegularExpressions.Regex.Replace(new FileInfo(importProfile.FileName).Name, @"\.wt1(\.bak)?$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase)+".WT1";
 
 				try {
 					// With no clash, the file is copied and listed with ".WT1" or ".wt1" removed;
