@@ -1,7 +1,7 @@
 /*
  * Stand-in for the handheld's system library (CoreDll.dll), which does not exist on this machine.
  * It holds only what the server calls: GetDiskFreeSpaceEx, answered from statvfs. Built by
- * 001_ftps/ftps.csproj as libCoreDll.so, which Mono loads for DllImport("CoreDll.dll").
+ * ftps/ftps.csproj as libCoreDll.so, which Mono loads for DllImport("CoreDll.dll").
  */
 #include <sys/statvfs.h>
 
