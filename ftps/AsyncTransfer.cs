@@ -170,7 +170,7 @@ namespace ftps
 				//if the socket is being killed - we will get an exception
 				//this is fine - see AysncTransfer.status for abort sequence
 				//otherwise, we actually want to do something by error code
-                if (socket_exception.ErrorCode != 10057) //if its not "Socket is not connected"
+                if (socket_exception.SocketErrorCode != SocketError.NotConnected) //if its not "Socket is not connected"
                 {
                 	error = socket_exception;
                 }
@@ -202,7 +202,7 @@ namespace ftps
                 }//try
                 catch(SocketException socket_exception)
                 {
-                    if (socket_exception.ErrorCode != 10057) //if its not "Socket is not connected"
+                    if (socket_exception.SocketErrorCode != SocketError.NotConnected) //if its not "Socket is not connected"
                     {
                         error = socket_exception;
                     }

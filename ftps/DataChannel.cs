@@ -48,8 +48,8 @@ namespace ftps
 				//get server info
 				dc_info = (System.Net.IPEndPoint)dataconnection.LocalEndPoint;
 				sockinfo += "(" + (dc_info.Address.ToString()) + "," + 
-					((int)dc_info.Port / 256).ToString() + "," + 
-					((int)dc_info.Port - ((int)dc_info.Port/256) * 256).ToString() + ")";
+					(dc_info.Port / 256).ToString() + "," + 
+					(dc_info.Port - (dc_info.Port/256) * 256).ToString() + ")";
 				sockinfo=sockinfo.Replace('.',',');
 
 				active = true;

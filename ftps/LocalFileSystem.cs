@@ -338,7 +338,7 @@ namespace ftps
 				buflen = inputbuffer.Length;
 				// Only the first 500 buffer sizes are recorded. Anything after that is dropped so
 				// the array index stays in range.
-				if(sizek<500)
+				if(sizek<datasizes.Length)
 					datasizes[sizek++]=buflen;
 
 				//check for disk space remaining
@@ -531,7 +531,7 @@ namespace ftps
 								// Reading stops at the end of the new file. If the earlier copy is
 								// shorter, size2 will be smaller than size1, and only the
 								// overlapping bytes are compared.
-								while((size1=a_fl.Read(data1,0,(int)25*1000))!=0)
+								while((size1=a_fl.Read(data1,0,data1.Length))!=0)
 								{
 									size2 = a_fl2.Read(data2,0,size1);
 									for(int i=0;i<size2 && i<size1;i++)

@@ -166,7 +166,7 @@ namespace ftps
 			{
 				k = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
 				//connect the main acceptor, implicitly closing it; on all adapters loopback reaches it
-				k.Connect(new System.Net.IPEndPoint(listenIP.Equals(IPAddress.Any) ? System.Net.IPAddress.Parse("127.0.0.1") : listenIP,portno));
+				k.Connect(new IPEndPoint(listenIP.Equals(IPAddress.Any) ? IPAddress.Loopback : listenIP,portno));
 				k.Close();
 			}//try
 			catch (Exception)

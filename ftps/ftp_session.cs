@@ -663,7 +663,7 @@ namespace ftps
 			inst = obj;
 			try
 			{
-				remotehost = ((IPEndPoint)controlconnection.RemoteEndPoint).ToString();
+				remotehost = controlconnection.RemoteEndPoint.ToString();
 			}
 			catch
 			{

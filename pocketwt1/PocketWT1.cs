@@ -229,16 +229,14 @@ namespace pocketwt1
 				if(backupFiles.Length > 0 || backupFiles2.Length > 0) {
 					DialogResult delete_set = MessageBox.Show("The selected storage card already has .wt1 file(s) and the WT-1 will only function when a single profile is present.  Would you like to remove the old profile?"/* Text */, "Existing .wt1 File(s)"/* Title */, MessageBoxButtons.YesNo /* Buttons */, MessageBoxIcon.Question /* Icons */, MessageBoxDefaultButton.Button1 /* Default Button */);					
 					if(delete_set == DialogResult.Yes) {
-						string tempString;
 						foreach(string files in backupFiles) {
 							try {
-								tempString = files + ".bak";
 								// Renaming to name + ".bak" keeps the old profile recoverable, and
 								// the import dialog's filter lists such backups. File.Move throws
 								// if the target already exists, for example a backup from an
 								// earlier send, and the fallback then deletes the file. A failed
 								// delete is ignored, so the copy below still runs.
-								File.Move(files, tempString);
+								File.Move(files, files + ".bak");
 							}
 							catch {
 								try {
@@ -249,8 +247,7 @@ namespace pocketwt1
 						}
 						foreach(string files in backupFiles2) {
 							try {
-								tempString = files + ".bak";
-								File.Move(files, tempString);
+								File.Move(files, files + ".bak");
 							}
 							catch {
 								try {
@@ -359,7 +356,7 @@ namespace pocketwt1
 			if(storageCards.SelectedIndex != -1) {
 				// Browsing starts at the selected card's root, or at the device root if no card is
 				// selected.
-				importProfile.InitialDirectory = "/" + (string)storageCards.SelectedItem + "/";
+				importProfile.InitialDirectory = "/" + storageCards.SelectedItem + "/";
 			}
 			else importProfile.InitialDirectory = "/";
 
