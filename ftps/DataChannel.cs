@@ -23,7 +23,7 @@ namespace ftps
 		private LocalFileSystem datafile;
 
 		/// <summary>
-		/// active mode constructor
+		/// passive mode constructor
 		/// </summary>
 		public DataChannel(ftp_session owner_decl, System.Net.IPEndPoint master, 
 			             ref string sockinfo, ref string error)
@@ -65,7 +65,7 @@ namespace ftps
 		}
 
 		/// <summary>
-		/// passive mode constructor, address must be in "h1,h2,h3,h4,p1,p2" format
+		/// active mode constructor, address must be in "h1,h2,h3,h4,p1,p2" format
 		/// </summary>
 		public DataChannel(ftp_session owner_decl, string command, 
 			                 ref System.Net.IPEndPoint sockinfo, ref string error)
@@ -82,17 +82,17 @@ namespace ftps
 			int dec_port = 0;
 
 			int i;
-			int iterator = 0;
+			int commas = 0;
 
 			for (i=0;i<command.Length;i++)
 				if (command[i]!=',')
 					ip_address += "" + command[i];
 				else
 				{
-					if (iterator == 3)
+					if (commas == 3)
 						break;
 					ip_address += ".";
-					iterator +=1;
+					commas +=1;
 				}
 
 			while (i < command.Length - 1)
@@ -102,9 +102,9 @@ namespace ftps
 					port += "" + command[i];
 				else
 				{
-					if (iterator == 4)
+					if (commas == 4)
 						break;
-					iterator += 1;
+					commas += 1;
 					dec_port = dec_port * 256 + int.Parse(port);
 					port = "";
 				}
@@ -180,7 +180,7 @@ namespace ftps
 		}
 		
 		/// <summary>
-		/// Receive file from FTP Client.
+		/// Transmit file to FTP Client.
 		/// </summary>
 		public void getfile(string filename, bool mode)
 		{
@@ -188,7 +188,7 @@ namespace ftps
 		}
 
 		/// <summary>
-		/// Receive file from FTP Client.
+		/// Transmit file to FTP Client.
 		/// </summary>
 		public void getfile(LocalFileSystem fs, bool mode)
 		{
@@ -196,7 +196,7 @@ namespace ftps
 		}
 
 		/// <summary>
-		/// Transmit file to FTP Client.
+		/// Receive file from FTP Client.
 		/// </summary>
 		public void putfile(string filename, bool mode)
 		{
@@ -204,7 +204,7 @@ namespace ftps
 		}
 
 		/// <summary>
-		/// Transmit file to FTP Client.
+		/// Receive file from FTP Client.
 		/// </summary>
 		public void putfile(LocalFileSystem fs, bool mode)
 		{

@@ -62,17 +62,17 @@ namespace ftps
                 
 		//path = path to the file to write to. Must be a non-directory.
 		//direction = true to send data, send = false to receive data
-		//overwite = should we rename the file or overwrite
-		//p2 = path to move the file to when the disk fills up
-		public LocalFileSystem LoadFile(string p,bool d,bool o,string p2)
+		//overwrite = should we rename the file or overwrite
+		//secondpath = path to move the file to when the disk fills up
+		public LocalFileSystem LoadFile(string path,bool direction,bool overwrite,string secondpath)
 		{
-			return new LocalFileSystem(p,d,o,p2);
+			return new LocalFileSystem(path,direction,overwrite,secondpath);
 		}
 		
 		//default behavior for LoadFile function
-		public LocalFileSystem LoadFile(string p,bool d,bool o)
+		public LocalFileSystem LoadFile(string path,bool direction,bool overwrite)
 		{
-			return LoadFile(p,d,o,null);
+			return LoadFile(path,direction,overwrite,null);
 		}
 
 		/// <returns>false if directory doesn't exist, or if path is malformed</returns>
@@ -484,12 +484,12 @@ namespace ftps
 					
 					//wait for a free window
 					int time = 0;
-					FileStream a_fl;
+					FileStream received;
 					while(true)
 					{
 						try
 						{
-							a_fl = new FileStream(localpath,FileMode.Open,FileAccess.Read);
+							received = new FileStream(localpath,FileMode.Open,FileAccess.Read);
 							break;
 						}
 						catch(Exception e)
@@ -525,15 +525,15 @@ namespace ftps
 							byte[] data2 = new byte[25*1000];
 							int size1=0,size2=0;	
 							bool same = true;
-							FileStream a_fl2 = new FileStream(curtest,FileMode.Open,FileAccess.Read);
+							FileStream earlier = new FileStream(curtest,FileMode.Open,FileAccess.Read);
 							try
 							{
 								// Reading stops at the end of the new file. If the earlier copy is
 								// shorter, size2 will be smaller than size1, and only the
 								// overlapping bytes are compared.
-								while((size1=a_fl.Read(data1,0,data1.Length))!=0)
+								while((size1=received.Read(data1,0,data1.Length))!=0)
 								{
-									size2 = a_fl2.Read(data2,0,size1);
+									size2 = earlier.Read(data2,0,size1);
 									for(int i=0;i<size2 && i<size1;i++)
 									{
 										if(data2[i] != data1[i])
@@ -545,7 +545,7 @@ namespace ftps
 											Thread.Sleep(0);
 									}
 									//largest postion check
-									if((ftpuser.equivalencethreshold != 0) && a_fl2.Position > ftpuser.equivalencethreshold)
+									if((ftpuser.equivalencethreshold != 0) && earlier.Position > ftpuser.equivalencethreshold)
 										break;
 
 									Thread.Sleep(0);//give the refilling thread some time
@@ -555,10 +555,10 @@ namespace ftps
 							{
 								same=false;
 							}
-							a_fl2.Close();
+							earlier.Close();
 							// Rewind so the next candidate is compared from the start of the new
 							// file.
-							a_fl.Seek(0,SeekOrigin.Begin);
+							received.Seek(0,SeekOrigin.Begin);
 							if(same)
 							{
 								File.Delete(curtest);
@@ -576,7 +576,7 @@ namespace ftps
 
 					}
 					//close off the file from theing sent
-					try{a_fl.Close();}
+					try{received.Close();}
 					catch(Exception){}
 
 					if(newfilename!="")

@@ -289,12 +289,12 @@ public class ftp_server_info
    		}
     }//event
     
-	public ftp_server_info(ftp_session_info[] clientlistv,ftp_server ownr,IPAddress ipa,int sock)
+	public ftp_server_info(ftp_session_info[] clientlistv,ftp_server ownr,IPAddress ipa,int port)
 	{
 		clientlist = clientlistv;
 		owner = ownr;
 		ipaddress = ipa;
-		socketno = sock;
+		socketno = port;
 		subscription = null;
 	}//server_info
 	
@@ -319,7 +319,7 @@ public class ftp_server_info
 			clientlist[i].autoupdate();
 		}
 		signalServerChange();
-	}//autoupdate
+	}//getautoupdate
 	
 	public void autoupdate()
 	{

@@ -649,7 +649,7 @@ namespace ftps
 		    	infoupdate -= value;
 			}
 	    }//event
-		public ftp_session_info(ftpuser user,Socket controlconnection,bool activexfer,string pathv,ftp_session obj)
+		public ftp_session_info(ftpuser user,Socket controlconnection,bool activexfer,string pathv,ftp_session session)
 		{
 			if (user!= null)
 			{
@@ -660,7 +660,7 @@ namespace ftps
 				username="Not logged in";
 			}//else
 			path = pathv;
-			inst = obj;
+			inst = session;
 			try
 			{
 				remotehost = controlconnection.RemoteEndPoint.ToString();
@@ -744,7 +744,7 @@ namespace ftps
 			string ret = lastfile;
 			lastfile_sync.ReleaseMutex();
 			return ret;
-		}//getlatsfile
+		}//getlastfile
 		//Lastfile (above) method for monitoring
 		public void monitorfiles()
 		{
@@ -768,5 +768,5 @@ namespace ftps
 		}//auto_process
 		//Traditional filemonitor method above
 		/// #######################################
-	}//ftp_seesion_info
+	}//ftp_session_info
 }//namespace
