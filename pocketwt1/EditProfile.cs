@@ -548,8 +548,8 @@ namespace pocketwt1
 			serverPath.Text = setup.FtpServerPath;
 
 			string[] usernames = autoconfigure.getUsers();
-			foreach (string i in usernames)
-				username.Items.Add(i);
+			foreach (string name in usernames)
+				username.Items.Add(name);
 
 			if (usernames.Length == 0)
 				if (MessageBox.Show("There were no local user profiles found on this device.  Would you like to create one now?","No Local Users",MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1) == DialogResult.Yes) 

@@ -3,7 +3,7 @@
  * folder and lets the user add, edit, remove and import them. It also copies the selected profile
  * to the root of a chosen storage card. The list holds only bare names, and every handler rebuilds
  * the file path as that folder + "/" + name + ".WT1", so a list entry and its file stay linked
- * only through that rule. Form1_Load fills both the profile list and the card list before any
+ * only through that rule. PocketWT1_Load fills both the profile list and the card list before any
  * button can act on a selection.
  */
 using System;
@@ -15,7 +15,7 @@ using System.Reflection;
 namespace pocketwt1
 {
 	/// <summary>
-	/// Summary description for Form1.
+	/// Summary description for PocketWT1.
 	/// </summary>
 	public class PocketWT1 : System.Windows.Forms.Form
 	{
@@ -150,7 +150,7 @@ namespace pocketwt1
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.Menu = this.menuBar;
 			this.Text = "WT-1 Configurator";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.PocketWT1_Load);
 		}
 
 		/// <summary>
@@ -161,14 +161,14 @@ namespace pocketwt1
 			Application.Run(new PocketWT1());
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void PocketWT1_Load(object sender, System.EventArgs e)
 		{
 			// Each returned string goes into the list as is; the other handlers append ".WT1" to
 			// it, so these are treated as bare profile names.
 			string[] profiles = wt1c.autoconfigure.getProfiles();
 
-			foreach(string tempString in profiles) {
-				Profiles.Items.Add(tempString);
+			foreach(string profile in profiles) {
+				Profiles.Items.Add(profile);
 			}
 
 			// Preselecting the first entry lets Send and Edit work at once; with no profiles the
@@ -183,8 +183,8 @@ namespace pocketwt1
 				// "/". Any failure is swallowed, which leaves the card list empty so Send asks for
 				// a card.
 				string[] storage = Directory.GetDirectories("/", "Storage Card*");
-				foreach(string tempString in storage) {
-					DirectoryInfo dirInfo = new DirectoryInfo(tempString);
+				foreach(string card in storage) {
+					DirectoryInfo dirInfo = new DirectoryInfo(card);
 					storageCards.Items.Add(dirInfo.Name);
 				}
 
@@ -210,13 +210,13 @@ namespace pocketwt1
 				string pName = (string)Profiles.SelectedItem;
 				string sName = (string)storageCards.SelectedItem;
 
-				string dFiles = "/" + sName + "/";
+				string cardDir = "/" + sName + "/";
 				// Both spellings of the extension are searched so that upper- and lower-case files
 				// are both found.
 				string[] backupFiles, backupFiles2;
 				try {
-					backupFiles = Directory.GetFiles(dFiles, "*.WT1");
-					backupFiles2 = Directory.GetFiles(dFiles, "*.wt1");
+					backupFiles = Directory.GetFiles(cardDir, "*.WT1");
+					backupFiles2 = Directory.GetFiles(cardDir, "*.wt1");
 				}
 				catch {
 					// The card may have been taken out since the list was filled.
@@ -229,29 +229,29 @@ namespace pocketwt1
 				if(backupFiles.Length > 0 || backupFiles2.Length > 0) {
 					DialogResult delete_set = MessageBox.Show("The selected storage card already has .wt1 file(s) and the WT-1 will only function when a single profile is present.  Would you like to remove the old profile?"/* Text */, "Existing .wt1 File(s)"/* Title */, MessageBoxButtons.YesNo /* Buttons */, MessageBoxIcon.Question /* Icons */, MessageBoxDefaultButton.Button1 /* Default Button */);					
 					if(delete_set == DialogResult.Yes) {
-						foreach(string files in backupFiles) {
+						foreach(string file in backupFiles) {
 							try {
 								// Renaming to name + ".bak" keeps the old profile recoverable, and
 								// the import dialog's filter lists such backups. File.Move throws
 								// if the target already exists, for example a backup from an
 								// earlier send, and the fallback then deletes the file. A failed
 								// delete is ignored, so the copy below still runs.
-								File.Move(files, files + ".bak");
+								File.Move(file, file + ".bak");
 							}
 							catch {
 								try {
-									File.Delete(files);
+									File.Delete(file);
 								}
 								catch {}
 							}
 						}
-						foreach(string files in backupFiles2) {
+						foreach(string file in backupFiles2) {
 							try {
-								File.Move(files, files + ".bak");
+								File.Move(file, file + ".bak");
 							}
 							catch {
 								try {
-									File.Delete(files);
+									File.Delete(file);
 								}
 								catch {}
 							}

@@ -31,11 +31,11 @@ namespace pocketwt1
 		/// <summary>
 		/// Pre-fills both the box and result with the suggested name.
 		/// </summary>
-		public SetName(string ssid)
+		public SetName(string name)
 		{
 			InitializeComponent();
-			this.result = ssid;
-			this.profilename.Text = ssid;
+			this.result = name;
+			this.profilename.Text = name;
 		}
 
 		protected override void Dispose( bool disposing )
